@@ -25,12 +25,13 @@ internal static class ScreenBlur
         using (var small = new Bitmap(Math.Max(1, w / strength), Math.Max(1, h / strength), PixelFormat.Format24bppRgb))
         using (var g = Graphics.FromImage(small))
         using (var r = Graphics.FromImage(result))
+        using (var b = new SolidBrush(Color.FromArgb(dim * 255 / 100, 0, 0, 0)))
         {
             g.InterpolationMode = InterpolationMode.HighQualityBilinear;
             g.DrawImage(shot, 0, 0, small.Width, small.Height);
             r.InterpolationMode = InterpolationMode.Bilinear;
             r.DrawImage(small, -strength, -strength, w + 2 * strength, h + 2 * strength);
-            r.FillRectangle(new SolidBrush(Color.FromArgb(dim * 255 / 100, 0, 0, 0)), 0, 0, w, h);
+            r.FillRectangle(b, 0, 0, w, h);
         }
         return result;
     }
